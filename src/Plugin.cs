@@ -67,7 +67,7 @@ namespace PlanBuildMac
 
         private static void FixFolders(string folder)
         {
-            BepInEx.BaseUnityPlugin planBuild = Chainloader.PluginInfos[PlanBuildGuid].Instance;
+            BaseUnityPlugin planBuild = Chainloader.PluginInfos[PlanBuildGuid].Instance;
             ConfigEntry<string> search, save;
             if (!planBuild.Config.TryGetEntry("Directories", "Search directory", out search) ||
                 !planBuild.Config.TryGetEntry("Directories", "Save directory", out save))
